@@ -150,11 +150,17 @@ internal sealed class McpBridge : IDisposable
             _eventsToken = file.Token;
         }
 
-        _since = await _link.StreamEventsAsync( file, _since, ev => _server.SendNotificationAsync(
-            NotificationMethods.LoggingMessageNotification,
-            new LoggingMessageNotificationParams { Level = LoggingLevel.Info, Logger = _cli.ToolId, Data = JsonSerializer.SerializeToElement( ev, McpJson.Options ) },
-            McpJsonUtilities.DefaultOptions,
-            ct ), ct ).ConfigureAwait( false );
+        _since = await _link.StreamEventsAsync( file, _since, ev =>
+        {
+            // Kept as each event passes: a stream that breaks returns no seq to resume from.
+            _since = Math.Max( _since, ev.Seq );
+
+            return _server.SendNotificationAsync(
+                NotificationMethods.LoggingMessageNotification,
+                new LoggingMessageNotificationParams { Level = LoggingLevel.Info, Logger = _cli.ToolId, Data = JsonSerializer.SerializeToElement( ev, McpJson.Options ) },
+                McpJsonUtilities.DefaultOptions,
+                ct );
+        }, ct ).ConfigureAwait( false );
     }
 
     private async Task PollSchemaAsync( CancellationToken ct )
