@@ -76,13 +76,10 @@ internal sealed class McpBridge : IDisposable
 
     private async ValueTask<ListToolsResult> ListToolsAsync( RequestContext<ListToolsRequestParams> request, CancellationToken ct )
     {
-        HandshakeFile? file = await _link.EnsureAsync( ct, allowAutostart: true ).ConfigureAwait( false );
-        DescribeResponse? described = file is null ? null : await _link.DescribeAsync( file, ct ).ConfigureAwait( false );
-
         // A tool that is down has no functions to offer; the poll announces them once it is up.
         List<Tool> tools = new List<Tool>();
 
-        foreach (AgentFunction function in described?.Tools ?? new List<AgentFunction>())
+        foreach (AgentFunction function in await FunctionsAsync( true, ct ).ConfigureAwait( false ))
         {
             Tool tool = new Tool { Name = function.Name, Description = function.Description };
 
@@ -150,7 +147,7 @@ internal sealed class McpBridge : IDisposable
             _eventsToken = file.Token;
         }
 
-        _since = await _link.StreamEventsAsync( file, _since, ev =>
+        await _link.StreamEventsAsync( file, _since, ev =>
         {
             // Kept as each event passes: a stream that breaks returns no seq to resume from.
             _since = Math.Max( _since, ev.Seq );
@@ -165,9 +162,7 @@ internal sealed class McpBridge : IDisposable
 
     private async Task PollSchemaAsync( CancellationToken ct )
     {
-        HandshakeFile? file = await _link.EnsureAsync( ct ).ConfigureAwait( false );
-        DescribeResponse? described = file is null ? null : await _link.DescribeAsync( file, ct ).ConfigureAwait( false );
-        string seen = JsonSerializer.Serialize( described?.Tools ?? new List<AgentFunction>(), McpJson.Options );
+        string seen = JsonSerializer.Serialize( await FunctionsAsync( false, ct ).ConfigureAwait( false ), McpJson.Options );
 
         if (_lastTools is not null && seen != _lastTools)
         {
@@ -175,6 +170,18 @@ internal sealed class McpBridge : IDisposable
         }
 
         _lastTools = seen;
+    }
+
+    /// <summary>
+    /// The tool's functions, none when it is down or does not answer, so tools/list and the poll
+    /// see a missing tool alike.
+    /// </summary>
+    private async Task<List<AgentFunction>> FunctionsAsync( bool allowAutostart, CancellationToken ct )
+    {
+        HandshakeFile? file = await _link.EnsureAsync( ct, allowAutostart ).ConfigureAwait( false );
+        DescribeResponse? described = file is null ? null : await _link.DescribeAsync( file, ct ).ConfigureAwait( false );
+
+        return described?.Tools ?? new List<AgentFunction>();
     }
 
     /// <summary>

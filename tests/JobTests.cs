@@ -28,8 +28,7 @@ public sealed class JobTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         ProcessStartInfo start = new ProcessStartInfo( "bash", new[] { Path.Combine( Root, "stubs/install-app.sh" ), "carkit" } ) { RedirectStandardError = true };
-        start.Environment["XDG_DATA_HOME"] = _data;
-        using Process install = Process.Start( start )!;
+        Process install = Start( start );
         string output = await install.StandardError.ReadToEndAsync();
 
         await install.WaitForExitAsync();
@@ -176,9 +175,7 @@ public sealed class JobTests : IAsyncLifetime
     private async Task<Process> StartAppAsync()
     {
         ProcessStartInfo start = new ProcessStartInfo( App, new[] { "--tool", "carkit" } ) { RedirectStandardOutput = true };
-        start.Environment["XDG_DATA_HOME"] = _data;
-        Process app = Process.Start( start )!;
-        _apps.Add( app );
+        Process app = Start( start );
 
         // The start line comes once the handshake file is written.
         await app.StandardOutput.ReadLineAsync();
@@ -194,10 +191,18 @@ public sealed class JobTests : IAsyncLifetime
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
         };
+        return Start( start );
+    }
+
+    /// <summary>
+    /// Every process runs against the test's own data folder, and is killed when the test ends.
+    /// </summary>
+    private Process Start( ProcessStartInfo start )
+    {
         start.Environment["XDG_DATA_HOME"] = _data;
-        Process bridge = Process.Start( start )!;
-        _apps.Add( bridge );
-        return bridge;
+        Process process = Process.Start( start )!;
+        _apps.Add( process );
+        return process;
     }
 
     /// <summary>

@@ -101,6 +101,7 @@ app.MapGet( "/events", async ( HttpContext context, long since ) =>
 
     // Ends when the client goes or the app stops, so a shutdown is not held up by open streams.
     using CancellationTokenSource end = CancellationTokenSource.CreateLinkedTokenSource( context.RequestAborted, app.Lifetime.ApplicationStopping );
+    Task ended = Task.Delay( Timeout.Infinite, end.Token );
 
     while (!end.IsCancellationRequested)
     {
@@ -120,7 +121,7 @@ app.MapGet( "/events", async ( HttpContext context, long since ) =>
         }
 
         await context.Response.Body.FlushAsync();
-        await Task.WhenAny( arrived, Task.Delay( Timeout.Infinite, end.Token ) );
+        await Task.WhenAny( arrived, ended );
     }
 } );
 
