@@ -16,7 +16,7 @@ namespace Toolbox.Mcp;
 internal sealed class AgentLink : IDisposable
 {
     private CliOptions _cli;
-    private readonly HttpClient http;
+    private readonly HttpClient _http;
     private readonly SemaphoreSlim _connectGate;
     private readonly string _handshakeDirectory;
     private HandshakeFile? _connection;
@@ -26,7 +26,7 @@ internal sealed class AgentLink : IDisposable
         _cli                = cli;
         // Ten minutes sits above the default 300000 ms call ceiling, so a long call is ended by
         // the tool's own timeout before this client gives up.
-        http                = new HttpClient { Timeout = TimeSpan.FromMinutes( 10 ) };
+        _http               = new HttpClient { Timeout = TimeSpan.FromMinutes( 10 ) };
         _connectGate        = new SemaphoreSlim( 1, 1 );
         _handshakeDirectory = AgentPaths.HandshakeDirectory();
         ToolId              = _cli.ToolId;
@@ -103,10 +103,10 @@ internal sealed class AgentLink : IDisposable
 
         message.Content = new StringContent( request.ToJsonString(), Encoding.UTF8, "application/json" );
 
-        using HttpResponseMessage response = await http.SendAsync( message, ct ).ConfigureAwait( false );
+        using HttpResponseMessage response = await _http.SendAsync( message, ct ).ConfigureAwait( false );
 
         // The body is read before the status check, even when it is then discarded.
-        string body        = await response.Content.ReadAsStringAsync( ct ).ConfigureAwait( false );
+        string body = await response.Content.ReadAsStringAsync( ct ).ConfigureAwait( false );
 
         if (!response.IsSuccessStatusCode)
         {
@@ -142,7 +142,7 @@ internal sealed class AgentLink : IDisposable
 
             using CancellationTokenSource cancelTimeout = new CancellationTokenSource( TimeSpan.FromSeconds( 5 ) );
 
-            using HttpResponseMessage response = await http.SendAsync( message, cancelTimeout.Token ).ConfigureAwait( false );
+            using HttpResponseMessage response = await _http.SendAsync( message, cancelTimeout.Token ).ConfigureAwait( false );
         }
         catch (Exception exc)
         {
@@ -162,11 +162,11 @@ internal sealed class AgentLink : IDisposable
 
         using HttpRequestMessage message = Build( link, HttpMethod.Get, "events?since=" + since.ToString( CultureInfo.InvariantCulture ) );
 
-        using HttpResponseMessage response = await http.SendAsync( message, HttpCompletionOption.ResponseHeadersRead, ct ).ConfigureAwait( false );
+        using HttpResponseMessage response = await _http.SendAsync( message, HttpCompletionOption.ResponseHeadersRead, ct ).ConfigureAwait( false );
 
         response.EnsureSuccessStatusCode();
 
-        await using Stream stream      = await response.Content.ReadAsStreamAsync( ct ).ConfigureAwait( false );
+        await using Stream stream = await response.Content.ReadAsStreamAsync( ct ).ConfigureAwait( false );
         using StreamReader reader = new StreamReader( stream, Encoding.UTF8 );
 
         while (!ct.IsCancellationRequested)
@@ -216,7 +216,7 @@ internal sealed class AgentLink : IDisposable
 
     public void Dispose()
     {
-        http.Dispose();
+        _http.Dispose();
         _connectGate.Dispose();
     }
 
@@ -231,7 +231,7 @@ internal sealed class AgentLink : IDisposable
         {
             using HttpRequestMessage message = Build( link, HttpMethod.Get, route );
 
-            using HttpResponseMessage response = await http.SendAsync( message, ct ).ConfigureAwait( false );
+            using HttpResponseMessage response = await _http.SendAsync( message, ct ).ConfigureAwait( false );
 
             if (!response.IsSuccessStatusCode)
             {
