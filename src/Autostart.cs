@@ -35,7 +35,7 @@ internal static class Autostart
 
         // Rechecked under the gate: another process may have published a handshake while this one
         // waited for it.
-        HandshakeFile?     file = await Handshake.ReadLiveAsync( handshakeDirectory, toolId, ct ).ConfigureAwait( false );
+        HandshakeFile? file = await Handshake.ReadLiveAsync( handshakeDirectory, toolId, ct ).ConfigureAwait( false );
 
         if (file is not null)
         {
@@ -253,20 +253,9 @@ internal static class Autostart
 
             InstalledRegistry? registry = McpJson.Deserialize<InstalledRegistry>( File.ReadAllText( file ) );
 
-            InstalledTool? installedTool;
-
-            if (registry is null)
-            {
-                installedTool = null;
-            }
-            else
-            {
-                // The lookup uses the dictionary's default comparer, so the id must match the key
-                // exactly.
-                installedTool = registry.Tools.GetValueOrDefault( toolId );
-            }
-
-            return installedTool;
+            // The lookup uses the dictionary's default comparer, so the id must match the key
+            // exactly.
+            return registry?.Tools.GetValueOrDefault( toolId );
         }
         catch (JsonException exc)
         {
