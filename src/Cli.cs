@@ -101,10 +101,10 @@ internal static class Cli
         Log.Line( string.Empty );
         Log.Line( "  --tool <id>      Toolbox tool to drive: toolbox, wardrobekit, carkit, mapkit." );
         Log.Line( "  --autostart      Launch the tool when it is not already running, and wait" );
-        Log.Line( $"                   up to {60.ToString( CultureInfo.InvariantCulture )} s for it. Without this a call fails with app_not_running." );
+        Log.Line( "                   up to 60 s for it. Without this a call fails with app_not_running." );
         Log.Line( "  --background     Launch it windowless, tray icon only. Ignored when the tool" );
         Log.Line( "                   is already open, and by a tool with no background mode." );
-        Log.Line( $"  --timeout-ms N   Per call ceiling sent to the tool. Default {300_000.ToString( CultureInfo.InvariantCulture )}." );
+        Log.Line( "  --timeout-ms N   Per call ceiling sent to the tool. Default 300000." );
         Log.Line( string.Empty );
         Log.Line( "Speaks MCP over stdio. stdout is JSON-RPC only; all logging goes to stderr." );
     }
