@@ -11,7 +11,7 @@ namespace Toolbox.Mcp.Tests;
 /// Each job as a user runs it: toolbox-mcp as a process behind an MCP client on stdio, the
 /// stand-in app (stubs/) as the desktop tool, and a data folder of the test's own.
 /// </summary>
-public sealed class JobTests : IAsyncLifetime
+public sealed class JobTests : IDisposable
 {
     private static readonly string Root   = Path.GetFullPath( Path.Combine( AppContext.BaseDirectory, "../../../.." ) );
     private static readonly string Bridge = Path.Combine( AppContext.BaseDirectory, "toolbox-mcp" );
@@ -22,20 +22,7 @@ public sealed class JobTests : IAsyncLifetime
     private readonly ConcurrentQueue<string> _log = new ConcurrentQueue<string>();
     private readonly ConcurrentQueue<JsonRpcNotification> _notes = new ConcurrentQueue<JsonRpcNotification>();
 
-    /// <summary>
-    /// Installs the stand-in as carkit, as a user would for --autostart; it also builds it.
-    /// </summary>
-    public async Task InitializeAsync()
-    {
-        ProcessStartInfo start = new ProcessStartInfo( "bash", new[] { Path.Combine( Root, "stubs/install-app.sh" ), "carkit" } ) { RedirectStandardError = true };
-        Process install = Start( start );
-        string output = await install.StandardError.ReadToEndAsync();
-
-        await install.WaitForExitAsync();
-        Assert.True( install.ExitCode == 0, output );
-    }
-
-    public Task DisposeAsync()
+    public void Dispose()
     {
         foreach (Process app in _apps)
         {
@@ -44,7 +31,6 @@ public sealed class JobTests : IAsyncLifetime
         }
 
         Directory.Delete( _data, true );
-        return Task.CompletedTask;
     }
 
     [Fact]
@@ -142,6 +128,7 @@ public sealed class JobTests : IAsyncLifetime
     [Fact]
     public async Task AutostartLaunchesTheAppOnceEvenWhenCallsRace()
     {
+        await InstallAsync();
         File.WriteAllText( Path.Combine( _data, "Toolbox/account.json" ), """{"token":"licence-from-account"}""" );
         await using McpClient client = await ConnectAsync( "--autostart", "--background" );
 
@@ -157,6 +144,7 @@ public sealed class JobTests : IAsyncLifetime
     [Fact]
     public async Task AutostartRefusesAToolItCannotStart()
     {
+        Directory.CreateDirectory( Path.Combine( _data, "Toolbox" ) );
         File.WriteAllText( Path.Combine( _data, "Toolbox/installed.json" ), """{"tools":{"carkit":{"path":"/nonexistent","exe":"toolbox-app"}}}""" );
         await using McpClient missingExe = await ConnectAsync( "--autostart" );
         await using McpClient notInstalled = await ConnectAsync( "--autostart", "--tool", "mapkit" );
@@ -171,6 +159,19 @@ public sealed class JobTests : IAsyncLifetime
         """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}}""";
 
     private int Finished() => _notes.Count( n => n.Params?["data"]?["type"]?.GetValue<string>() == "call.finished" );
+
+    /// <summary>
+    /// Installs the stand-in as carkit, as a user would for --autostart; it also builds it.
+    /// </summary>
+    private async Task InstallAsync()
+    {
+        ProcessStartInfo start = new ProcessStartInfo( "bash", new[] { Path.Combine( Root, "stubs/install-app.sh" ), "carkit" } ) { RedirectStandardError = true };
+        Process install = Start( start );
+        string output = await install.StandardError.ReadToEndAsync();
+
+        await install.WaitForExitAsync();
+        Assert.True( install.ExitCode == 0, output );
+    }
 
     private async Task<Process> StartAppAsync()
     {
