@@ -33,7 +33,7 @@ internal static class Handshake
     /// </summary>
     public static async Task<HandshakeFile?> ReadLiveAsync( string directory, string toolId, CancellationToken ct )
     {
-        string path = Path.Combine( directory, AgentPaths.SanitizeToolId( toolId ) + ".json" );
+        string path = AgentPaths.HandshakePath( directory, toolId );
         HandshakeFile? file;
 
         try

@@ -15,6 +15,11 @@ internal static class AgentPaths
 
     public static string HandshakeDirectory() => Path.Combine( Base(), "agent" );
 
+    /// <summary>
+    /// A tool writes this file and a bridge reads it, so both take its name from here.
+    /// </summary>
+    public static string HandshakePath( string directory, string toolId ) => Path.Combine( directory, SanitizeToolId( toolId ) + ".json" );
+
     public static string InstalledFile() => Path.Combine( Base(), "installed.json" );
 
     public static string AccountFile() => Path.Combine( Base(), "account.json" );

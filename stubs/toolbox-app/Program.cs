@@ -128,7 +128,7 @@ app.MapGet( "/events", async ( HttpContext context, long since ) =>
 await app.StartAsync();
 
 int port = new Uri( app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() ).Port;
-string handshake = Path.Combine( AgentPaths.HandshakeDirectory(), AgentPaths.SanitizeToolId( toolId ) + ".json" );
+string handshake = AgentPaths.HandshakePath( AgentPaths.HandshakeDirectory(), toolId );
 
 // Written whole, then moved into place, so a reader never sees half a file.
 Directory.CreateDirectory( AgentPaths.HandshakeDirectory() );
